@@ -117,8 +117,8 @@ namespace BIOSChecker
         }
 
         /// <summary>
-        /// Each check stops the retry timer first. Only the offline branch restarts it, so once a
-        /// request has been sent, further checks come from failures or from opening the window.
+        /// Each check stops the retry timer first. Only the offline branch and a failed request restart
+        /// it, so once a request has been answered, further checks come from opening the window.
         /// </summary>
         private Task CheckForUpdate()
         {
@@ -176,7 +176,7 @@ namespace BIOSChecker
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create(CHECK_BIOS_API);
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/json;charset=UTF-8";
-                httpWebRequest.ContentLength = dataString.Length;
+                httpWebRequest.ContentLength = System.Text.Encoding.UTF8.GetByteCount(dataString);
                 // The 5000 ms timeout applies to GetRequestStream and GetResponse separately.
                 httpWebRequest.Timeout = 5000; // 設定請求超時時間為 5 秒
 
@@ -187,7 +187,7 @@ namespace BIOSChecker
                 }
 
                 // Non-success statuses normally surface from GetResponse as a WebException, which
-                // is handled by the catch below and starts another check.
+                // is handled by the catch below and restarts the retry timer.
                 using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
                 {
                     if (response.StatusCode == HttpStatusCode.OK)
@@ -211,7 +211,10 @@ namespace BIOSChecker
 
                                     Console.WriteLine("API response error: " + errorMessage);
 
-                                    LatestVersionView();
+                                    System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                                    {
+                                        LatestVersionView();
+                                    });
                                 }
                                 else if (info.ContainsKey("update_available"))
                                 {
@@ -243,10 +246,13 @@ namespace BIOSChecker
                                         // This runs after the window has been opened at least
                                         // once. It switches to the clickable link and stores the
                                         // URL used by the text click.
-                                        NewVersionView();
+                                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                                        {
+                                            NewVersionView();
 
-                                        _updateLink = str_downloadUrl;
-                                        UnreadTextBlock.Cursor = System.Windows.Input.Cursors.Hand;
+                                            _updateLink = str_downloadUrl;
+                                            UnreadTextBlock.Cursor = System.Windows.Input.Cursors.Hand;
+                                        });
 
                                         
                                     }
@@ -265,8 +271,10 @@ namespace BIOSChecker
                                         }
                                         else
                                         {
-                                            LatestVersionView();
-
+                                            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                                            {
+                                                LatestVersionView();
+                                            });
                                         }
                                     }
                                 }
@@ -283,9 +291,9 @@ namespace BIOSChecker
                     {
                         Console.WriteLine(string.Format("call API fail，status code: {0}", response.StatusCode));
 
-                        // Re-entering CheckForUpdate stops the timer and repeats the whole check,
+                        // Restarting the retry timer repeats the whole check after its interval,
                         // including the network and family tests.
-                        await CheckForUpdate();
+                        _retryTimer.Start();
                     }
                 }
             }
@@ -293,9 +301,13 @@ namespace BIOSChecker
             {
                 Console.WriteLine("internet error: " + ex.Message);
 
-                // A transport failure or timeout starts an immediate new check rather than waiting
-                // for the timer.
-                await CheckForUpdate();
+                // A transport failure or timeout restarts the retry timer for a new check.
+                _retryTimer.Start();
+            }
+            catch (JsonException ex)
+            {
+                Console.WriteLine("API response format unknown: " + ex.Message);
+                _retryTimer.Start();
             }
         }
 
@@ -447,7 +459,7 @@ namespace BIOSChecker
                 string biosVersion = GetBIOSVersion();
 
                 // This path awaits the request, unlike the timer path.
-                await MakeApiCall(productName, biosVersion);
+                await Task.Run(() => MakeApiCall(productName, biosVersion));
             }
         }
 
