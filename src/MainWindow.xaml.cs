@@ -518,9 +518,9 @@ namespace BIOSChecker
             {
                 // When WMI returns several rows, the last one wins. No rows gives an empty string,
                 // and null is returned only on ManagementException.
-                foreach (ManagementObject wmi_HD in objSearcher.Get())
+                foreach (ManagementObject wmiObject in objSearcher.Get())
                 {
-                    result = wmi_HD["SystemFamily"]?.ToString() ?? string.Empty;
+                    result = wmiObject["SystemFamily"]?.ToString() ?? string.Empty;
 
                     Console.WriteLine("GetFamily = {0}", result);
                 }
@@ -542,9 +542,9 @@ namespace BIOSChecker
             try
             {
                 // Same row rules as GetFamily: last row wins, empty on no rows, null on WMI error.
-                foreach (ManagementObject wmi_HD in objSearcher.Get())
+                foreach (ManagementObject wmiObject in objSearcher.Get())
                 {
-                    result = wmi_HD["Product"]?.ToString() ?? string.Empty;
+                    result = wmiObject["Product"]?.ToString() ?? string.Empty;
 
                     Console.WriteLine("GetProductName = {0}", result);
                 }
@@ -567,9 +567,9 @@ namespace BIOSChecker
             try
             {
                 // Same row rules as GetFamily: last row wins, empty on no rows, null on WMI error.
-                foreach (ManagementObject wmi_HD in objSearcher.Get())
+                foreach (ManagementObject wmiObject in objSearcher.Get())
                 {
-                    result = wmi_HD["SMBIOSBIOSVersion"]?.ToString() ?? string.Empty;
+                    result = wmiObject["SMBIOSBIOSVersion"]?.ToString() ?? string.Empty;
 
                     Console.WriteLine("GetBIOSVersion = {0}", result);
                 }
