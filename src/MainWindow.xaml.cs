@@ -63,9 +63,8 @@ namespace BIOSChecker
         private void Window_StateChanged(object sender, EventArgs e)
         {
             Console.WriteLine("Window_StateChanged = " + this.WindowState.ToString());
-            // The state is compared by its enum name. Any other state is forced back to Normal and
-            // shown.
-            if (WindowState.ToString() == "Minimized")
+            // Any state other than Minimized is forced back to Normal and shown.
+            if (WindowState == WindowState.Minimized)
             {
                 _notifyIcon.Visible = true;
                 Hide();
